@@ -79,11 +79,11 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  									b.CopyTo(serialized,0);								 
  								}else if(toPack[i] is ulong || toPack[i] is uint || toPack[i] is ushort || toPack[i] is byte){ 
  									ulong n0=s::Convert.ToUInt64(toPack[i]);int bi=0; 
- 									for(; bi<MaxValues.Length; bi++){if(n0>=MaxValues[bi]){break;}} 
- 									type=(byte)(23+bi); 
+ 									for(; bi<MaxValues.Length; bi++){if(n0<=MaxValues[bi]){break;}} 
+ 									type=(byte)(24+bi); 
  									byte[] b=LittleEndianBitConverter.GetBytes(n0); 
- 									serialized=new byte[bi]; 
- 									b.CopyTo(serialized,0); 
+ 									serialized=new byte[bi+1]; 
+ 									s::Array.Copy(b,serialized,bi+1); 
  								}else{ 
  									//Serialize to string								 
  									string ser; 
@@ -155,9 +155,14 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  							}else if(type==0x0F){ 
  								Require(offset,2,end); 
  								unpacked[i]=LittleEndianBitConverter.ToChar(packed,offset);offset+=2; 
+ 							}else if(type>=23 && type<=31){ 
+ 								// Tag 23 is a signed 8-byte integer, tags 24 to 31 an unsigned one
+ 								// of type-23 bytes, all little-endian.
+ 								int len=type==23?8:type-23;Require(offset,len,end);ulong n=0;for(int j=len-1; j>=0; j--){n=(n<<8)|packed[offset+j];} 
+ 								unpacked[i]=type==23?(object)(long)n:n;offset+=len; 
  							}else{ 
- 								// Any other tag, 0x00 included, becomes null and consumes no
- 								// payload bytes.
+ 								// Tag 0x00, and any tag that Pack3 does not write, becomes null
+ 								// and consumes no payload bytes.
  								unpacked[i]=null; 
  							} 
  						} 

@@ -235,7 +235,7 @@ namespace EvleRio.Network.Client
         private Message GetLoginMessage()
         {
             var data = new Message();
-            var str = Username.Length + ";" + Username + ";" + (Password == null ? string.Empty : Password);
+            var str = Username.Length + "|" + Username + "|" + (Password == null ? string.Empty : Password);
             data.MessageType = MessageType.Login;
             data.Data = UDPSettings.Encoding.GetBytes(str);
             return data;

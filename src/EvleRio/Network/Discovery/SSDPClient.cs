@@ -40,6 +40,7 @@ namespace EvleRio.Network.Discovery
             RequestCount = 2;
             RequestTimeout = TimeSpan.FromSeconds( 3 );
             RemotePort = 1900;
+            RemoteAddress = IPAddress.Broadcast;
             ReceivedTimeUseStopwatch = false;
 
             discoveredServersLock = new object();
@@ -73,6 +74,14 @@ namespace EvleRio.Network.Discovery
         ///     Default is <code>1900</code>
         /// </remarks>
         public int RemotePort { get; set; }
+
+        /// <summary>
+        ///     The address to send discovery requests to.
+        /// </summary>
+        /// <remarks>
+        ///     Default is <code>IPAddress.Broadcast</code>
+        /// </remarks>
+        public IPAddress RemoteAddress { get; set; }
 
         /// <summary>
         ///     <para>
@@ -168,7 +177,7 @@ namespace EvleRio.Network.Discovery
                 // can check the timeout itself.
                 socket.Blocking = false;
 
-                var endpoint = new IPEndPoint( IPAddress.Broadcast, RemotePort );
+                var endpoint = new IPEndPoint( RemoteAddress, RemotePort );
                 // The ST header carries the user agent; custom lines from buildUserData follow,
                 // and the blank line ends the header block.
                 var request =

@@ -152,10 +152,10 @@ namespace EvleRio.Network.Discovery
         /// <returns></returns>
         protected virtual string GetResponse( string message )
         {
-            // The format string has no {1}, so USN is passed but does not appear in the text. The
-            // block ends with a single CRLF, so derived classes can append more headers.
+            // Each reply carries this server's USN. The block ends with a single CRLF, so derived
+            // classes can append more headers.
             return string.Format(
-                "HTTP/1.1 200 OK\r\nST:" + Settings.UserAgent + "\r\nDate:{0}\r\n",
+                "HTTP/1.1 200 OK\r\nST:" + Settings.UserAgent + "\r\nUSN:{1}\r\nDate:{0}\r\n",
                 DateTime.UtcNow.ToString( "o" ),
                 USN
             );

@@ -87,10 +87,10 @@ namespace EvleRio.Network.Helpers
         public static byte[] Decompress( byte[] gzip, int offset, int count )
         {
             int cByte = 0;
-            using( var memory = new MemoryStream( gzip ) )
+            using( var memory = new MemoryStream( gzip, offset, count ) )
             {
-                // Decompression starts at offset; data after the gzip member is ignored.
-                memory.Seek( offset, SeekOrigin.Begin );
+                // Only the count bytes from offset are read, and every output byte of the gzip
+                // member comes back.
                 using( var gzipOut = new GZipStream( memory, CompressionMode.Decompress ) )
                 {
                     var bytesOut = new byte[ 4096 ];
@@ -99,7 +99,6 @@ namespace EvleRio.Network.Helpers
                     using( var outputStream = new MemoryStream() )
                     {
                         // Read output.
-                        var total = count;
                         cByte = 0;
                         do
                         {
@@ -108,7 +107,7 @@ namespace EvleRio.Network.Helpers
                             // If bytes are available, write it to the MemoryStream
                             if( cByte > 0 )
                                 outputStream.Write( bytesOut, 0, cByte );
-                        } while( cByte > 0 && ( total - cByte ) > 0 );
+                        } while( cByte > 0 );
 
                         // Return bytes.
                         return outputStream.ToArray();

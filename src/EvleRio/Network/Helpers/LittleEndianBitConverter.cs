@@ -121,9 +121,9 @@ namespace EvleRio.Network.Helpers
         }
 
         /// <summary>
-        /// Reads two bytes as a char, then widens it to double.
+        /// Reads two bytes as a char.
         /// </summary>
-        public static double ToChar( byte[] value, int startIndex = 0 )
+        public static char ToChar( byte[] value, int startIndex = 0 )
         {
             if( !BitConverter.IsLittleEndian )
             {
