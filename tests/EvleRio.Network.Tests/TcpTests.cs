@@ -101,6 +101,22 @@ namespace EvleRio.Network.Tests
         }
 
         [Fact]
+        public void ClientThatLeftBecomesInactiveAndIsDeleted()
+        {
+            Login("alice");
+            var bob = Login("bob");
+            Assert.True(Net.Until(() => server.GetActiveClientCount() == 2));
+
+            clients[0].Close();
+            Assert.True(Net.Until(() => { server.Broadcast("still there?"); return server.GetActiveClientCount() == 1; }));
+            Assert.True(server.ForEachClientDelete(kv => !kv.Value.IsActive()));
+            Assert.False(server.ForEachClientDelete(kv => !kv.Value.IsActive()));
+            Assert.Equal(1, server.GetClientCount());
+            Assert.Equal("bob", server.ClientByName("bob").Username);
+            Assert.Null(server.ClientByName("alice"));
+        }
+
+        [Fact]
         public void CommandPacketsUnpackInBothDirections()
         {
             var alice = Login("alice");

@@ -445,7 +445,7 @@ namespace EvleRio.Network.Server
 							if (ex.InnerException is System.Net.Sockets.SocketException)
 							{
 								var se = (ex.InnerException as System.Net.Sockets.SocketException).SocketErrorCode;
-								if (se == SocketError.ConnectionAborted || se == SocketError.ConnectionReset)
+								if (se == SocketError.ConnectionAborted || se == SocketError.ConnectionReset || se == SocketError.Shutdown)
 									Close();
 							}
 						}
