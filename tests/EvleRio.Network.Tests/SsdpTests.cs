@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using EvleRio.Network.Discovery;
 using Xunit;
@@ -38,7 +39,7 @@ namespace EvleRio.Network.Tests
                 Assert.Equal(fixedServer.USN, found["fixed"]);
                 Assert.Equal(dynamicServer.USN, found["dynamic"]);
                 Assert.NotEqual(fixedServer.USN, dynamicServer.USN);
-                Assert.Contains(requests, m => m.StartsWith("M-SEARCH") && m.Contains("\r\nX-WANT: yes\r\n"));
+                Assert.Contains("M-SEARCH * HTTP/1.1\r\nST:EvleRioing Sockets\r\nX-WANT: yes\r\n\r\n", requests);
 
                 client.StopDiscovery();
                 Assert.Empty(client.DiscoveredServers());
@@ -48,18 +49,19 @@ namespace EvleRio.Network.Tests
         [Fact]
         public void DynamicServerWhoseResponderReturnsNullSendsNoReply()
         {
-            var asked = 0;
+            var requests = new ConcurrentQueue<string>();
             var replies = 0;
-            using (var silent = new DynamicSSDPServer(m => { Interlocked.Increment(ref asked); return null; }) { Port = port })
+            using (var silent = new DynamicSSDPServer(m => { requests.Enqueue(m); return null; }) { Port = port })
             using (var client = NewClient())
             {
                 silent.StartAnnouncing();
                 Assert.True(Net.Until(() =>
                 {
-                    client.PingServer(IPAddress.Loopback, r => Interlocked.Increment(ref replies), null);
-                    return Net.Until(() => asked > 0, 500);
+                    client.PingServer(IPAddress.Loopback, r => Interlocked.Increment(ref replies), () => "X-WANT: yes");
+                    return Net.Until(() => requests.Count > 0, 500);
                 }));
                 Assert.False(Net.Until(() => replies > 0, 300));
+                Assert.Equal("M-SEARCH * HTTP/1.1\r\nHOST:127.0.0.1:" + port + "\r\nST:\r\nX-WANT: yes\r\n\r\n", requests.First());
             }
         }
 
@@ -81,6 +83,36 @@ namespace EvleRio.Network.Tests
 
                 Assert.Throws<ArgumentNullException>(() => client.PingServer(null, r => { }, null));
                 Assert.Throws<ArgumentNullException>(() => client.PingServer(IPAddress.Loopback, null, null));
+            }
+        }
+
+        [Fact]
+        public void ServerOutlivesATakenPortAndAFailedReply()
+        {
+            using (var taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            using (var busy = new StaticSSDPServer("LOCATION: busy"))
+            {
+                taken.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                busy.Port = ((IPEndPoint) taken.LocalEndPoint).Port;
+                busy.StartAnnouncing();
+                busy.StopAnnouncing();
+            }
+
+            // A reply too large for one datagram cannot be sent; the next request is still answered.
+            var bigAsked = 0;
+            var replies = new ConcurrentQueue<SSDPResponse>();
+            using (var server = new DynamicSSDPServer(m => m.Contains("X-BIG") && Interlocked.Increment(ref bigAsked) > 0 ? new string('x', 70000) : "LOCATION: small") { Port = port })
+            using (var client = NewClient())
+            {
+                server.StartAnnouncing();
+                Assert.True(Net.Until(() =>
+                {
+                    client.PingServer(IPAddress.Loopback, replies.Enqueue, () => "X-BIG: yes");
+                    return Net.Until(() => bigAsked > 0, 500);
+                }));
+                client.PingServer(IPAddress.Loopback, replies.Enqueue, null);
+                Assert.True(Net.Until(() => replies.Count > 0));
+                Assert.Equal("small", replies.Single().ExtractHeader(SSDPResponse.HEADER_LOCATION));
             }
         }
     }

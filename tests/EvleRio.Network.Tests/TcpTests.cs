@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using EvleRio.Network.Client;
 using EvleRio.Network.Helpers;
@@ -114,6 +115,60 @@ namespace EvleRio.Network.Tests
             Assert.Equal(1, server.GetClientCount());
             Assert.Equal("bob", server.ClientByName("bob").Username);
             Assert.Null(server.ClientByName("alice"));
+        }
+
+        [Fact]
+        public void ClientStartsAgainAfterCloseAndAfterAFailedConnect()
+        {
+            Login("alice");
+            Assert.True(Net.Until(() => connected.Count == 1));
+            clients[0].Close();
+            clients[0].StartClient();
+            Assert.True(Net.Until(() => connected.Count == 2));
+
+            var nowhere = new TCPClient("127.0.0.1", Net.FreeTcpPort()) { Username = "bob", Password = "pw" };
+            nowhere.StartClient();
+            Assert.False(nowhere.Connected);
+            nowhere.StartClient();
+            Assert.False(nowhere.Connected);
+        }
+
+        [Fact]
+        public void ClientStopsReadingWhenTheServerLeavesMidMessage()
+        {
+            // A partial length header, then a length header with a partial body.
+            foreach (var partial in new[] { new byte[] { 5, 0 }, new byte[] { 100, 0, 0, 0, 1, 2, 3 } })
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var client = new TCPClient("127.0.0.1", ((IPEndPoint) listener.LocalEndpoint).Port) { Username = "alice", Password = "pw" };
+                client.StartClient();
+                using (var peer = listener.AcceptSocket())
+                {
+                    peer.Send(partial);
+                    peer.Shutdown(SocketShutdown.Send);
+                    Assert.True(Net.Until(() => !client.Connected));
+                }
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServerClosesAConnectionThatLeavesMidMessage()
+        {
+            using (var peer = new TcpClient("127.0.0.1", port))
+            {
+                var stream = peer.GetStream();
+                foreach (var text in new[] { "alice", "pw" })
+                {
+                    stream.Write(LittleEndianBitConverter.GetBytes(text.Length), 0, 4);
+                    stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                }
+                Assert.True(Net.Until(() => server.GetActiveClientCount() == 1));
+                stream.Write(new byte[] { 100, 0, 0, 0, 1, 2, 3 }, 0, 7);
+                peer.Client.Shutdown(SocketShutdown.Send);
+                Assert.True(Net.Until(() => server.GetActiveClientCount() == 0));
+            }
         }
 
         [Fact]

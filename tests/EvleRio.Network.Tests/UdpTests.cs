@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using EvleRio.Network.Client;
 using EvleRio.Network.Server;
@@ -38,9 +39,9 @@ namespace EvleRio.Network.Tests
             server.Dispose();
         }
 
-        UDPClient Login(string user, string password, ConcurrentQueue<string> inbox)
+        UDPClient Login(string user, string password, ConcurrentQueue<string> inbox, string host = "127.0.0.1")
         {
-            var client = new UDPClient("127.0.0.1", port) { Username = user, Password = password };
+            var client = new UDPClient(host, port) { Username = user, Password = password };
             client.MessageReceived += (message, offset, count) => inbox.Enqueue(Encoding.ASCII.GetString(message, offset, count));
             client.StartClient();
             clients.Add(client);
@@ -50,11 +51,14 @@ namespace EvleRio.Network.Tests
         [Fact]
         public void ClientsLogInAndTextIsAnswered()
         {
+            server.ClientConnected += conn => conn.SendText("welcome " + conn.Username);
             var inbox = new ConcurrentQueue<string>();
             var alice = Login("alice", "secret", inbox);
-            Login("bob", null, new ConcurrentQueue<string>());
+            var bobInbox = new ConcurrentQueue<string>();
+            Login("bob", null, bobInbox, "localhost");
             Assert.True(Net.Until(() => connected.Count == 2));
             Assert.Equal(new[] { "alice:secret", "bob:" }, connected.OrderBy(c => c));
+            Assert.True(Net.Until(() => inbox.Contains("welcome alice") && bobInbox.Contains("welcome bob")));
 
             alice.SendText("echo hi");
             Assert.True(Net.Until(() => serverInbox.Contains("alice:echo hi") && inbox.Contains("hi")));
@@ -103,6 +107,26 @@ namespace EvleRio.Network.Tests
             Assert.True(Net.Until(() => serverInbox.Contains("alice:marker")));
             Assert.Equal(expected, connected.Count);
             Assert.Equal(1, server.GetClientCount());
+
+            // A second login that AllowConnection refuses leaves the identity as it was.
+            server.AllowConnection = conn => conn.Username != "mallory";
+            alice.Username = "mallory";
+            alice.SendLoginMessage();
+            alice.SendText("marker 2");
+            Assert.True(Net.Until(() => serverInbox.Contains("alice:marker 2")));
+            Assert.Equal(expected, connected.Count);
+        }
+
+        [Fact]
+        public void StartServerThrowsWhenThePortIsTaken()
+        {
+            using (var taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                taken.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                var busy = new UDPServer(((IPEndPoint) taken.LocalEndPoint).Port, new UDPServerSettings { Server_IPAddress = IPAddress.Loopback });
+                Assert.Throws<SocketException>(() => busy.StartServer());
+                busy.Dispose();
+            }
         }
     }
 }

@@ -141,6 +141,7 @@ namespace EvleRio.Network.Client
                 client = null;
 
                 sendingQueue = new ConcurrentQueue<byte[]>();
+                running = false;
             }
         }
 
@@ -167,6 +168,7 @@ namespace EvleRio.Network.Client
             catch (SocketException)
             {
                 client = null;
+                running = false;
             }
             if (client != null)
             {
@@ -207,10 +209,15 @@ namespace EvleRio.Network.Client
                     4);
 
                 while (got != 4)
-                    got += stream.Read(
+                {
+                    var read = stream.Read(
                         lengthGrab,
                         got,
                         4 - got);
+                    if (read == 0)
+                        throw new IOException("Connection closed");
+                    got += read;
+                }
 
                 var len = LittleEndianBitConverter.ToInt32(
                     lengthGrab,
@@ -244,10 +251,13 @@ namespace EvleRio.Network.Client
                             receiveBuffer = grown;
                         }
 
-                        got += stream.Read(
+                        var read = stream.Read(
                             receiveBuffer,
                             got,
                             Math.Min(receiveBuffer.Length, len) - got);
+                        if (read == 0)
+                            throw new IOException("Connection closed");
+                        got += read;
 
                         if (got != len)
                             Thread.Sleep(1);
@@ -257,7 +267,11 @@ namespace EvleRio.Network.Client
                 length = len;
                 return receiveBuffer;
             }
-            catch { }
+            catch
+            {
+                // the message can't be finished, so the stream has lost its framing
+                Close();
+            }
             length = 0;
             return null;
         }

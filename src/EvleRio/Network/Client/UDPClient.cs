@@ -15,6 +15,7 @@ namespace EvleRio.Network.Client
         private ConcurrentQueue<Message> sendQueue;
         private volatile bool closing;
         private Thread processThread;
+        private IPEndPoint remoteEndPoint;
 
         private ClientMessageReceived m_clientMessageReceived;
 
@@ -92,6 +93,8 @@ namespace EvleRio.Network.Client
         {
             Close();
 
+            // resolved here, so a host name that can't be resolved throws to the caller
+            remoteEndPoint = new IPEndPoint(Dns.GetHostAddresses(RemoteHost, AddressFamily.InterNetwork)[0], RemotePort);
             closing = false;
             processThread = new Thread(Process);
             processThread.Name = "UDP/Sending";
@@ -141,8 +144,6 @@ namespace EvleRio.Network.Client
                 sender.ReceiveBufferSize = sender.SendBufferSize = UDPSettings.UDPClient_BufferSize;
                 sender.Blocking = true;
 
-                var remoteEndPoint = new IPEndPoint(IPAddress.Parse(RemoteHost), RemotePort);
-
                 var readBuffer = new byte[UDPSettings.UDPClient_BufferSize];
 
                 EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
@@ -158,7 +159,7 @@ namespace EvleRio.Network.Client
                     // starts a loop for sending and receiving
                     while (!closing)
                     {
-                        if (sender.Available == 0 || sendQueue.Count == 0)
+                        if (sender.Available == 0 && sendQueue.Count == 0)
                             Thread.Sleep(UDPSettings.UDPClient_SleepTime);
 
                         Message msg;

@@ -182,7 +182,7 @@ namespace EvleRio.Network.Discovery
                 // and the blank line ends the header block.
                 var request =
                     string.Concat(
-                        "M-SEARCH * HTTP/1.1\r\nST:", networkSettings.UserAgent + "\r\n",
+                        "M-SEARCH * HTTP/1.1\r\nST:", networkSettings.UserAgent,
                         buildUserData( UserData, requestData ),
                         "\r\n\r\n"
                     );
@@ -294,7 +294,7 @@ namespace EvleRio.Network.Discovery
                 var endpoint = new IPEndPoint( remoteHost, RemotePort );
                 // Unicast form: HOST names the target and ST is left empty.
                 var request = string.Concat(
-                    "M-SEARCH * HTTP/1.1\r\nHOST:", endpoint.ToString(), "\r\nST:\r\n",
+                    "M-SEARCH * HTTP/1.1\r\nHOST:", endpoint.ToString(), "\r\nST:",
                     buildUserData( UserData, requestCallback ),
                     "\r\n\r\n"
                 );

@@ -75,9 +75,8 @@ namespace EvleRio.Network.Discovery
             var value = ExtractHeader( HEADER_USN );
             if( value != null )
                 return value.GetHashCode();
-            // Without a USN, this falls back to the struct's default hash, so two responses that
-            // are equal here may still hash differently.
-            return base.GetHashCode();
+            // Without a USN all responses compare equal, so they share one hash.
+            return 0;
         }
 
         public static bool operator ==( SSDPResponse a, SSDPResponse b )

@@ -95,7 +95,7 @@ namespace EvleRio.Network.Discovery
                     socket.ReceiveTimeout = 1000;
                     socket.ReceiveBufferSize = 4096;
                     socket.SendBufferSize = 4096;
-                    // Bind throws if the port is taken; that exception is not caught here and ends
+                    // Bind throws if the port is taken; that exception is caught below and ends
                     // the thread.
                     socket.Bind( new IPEndPoint( Settings.Server_IPAddress, Port ) );
 
@@ -142,6 +142,9 @@ namespace EvleRio.Network.Discovery
             catch( ThreadInterruptedException )
             {
             }
+            catch( SocketException )
+            {
+            }
         }
 
         /// <summary>
@@ -165,8 +168,15 @@ namespace EvleRio.Network.Discovery
         {
             var responseBytes = Encoding.ASCII.GetBytes( response );
 
-            for( int i = 0; i < RESPONSE_COUNT; i++ )
-                sock.SendTo( responseBytes, ep );
+            try
+            {
+                for( int i = 0; i < RESPONSE_COUNT; i++ )
+                    sock.SendTo( responseBytes, ep );
+            }
+            catch( SocketException )
+            {
+                // The reply is lost, as a datagram may be; the server keeps listening.
+            }
         }
 
         public void StopAnnouncing()

@@ -53,7 +53,7 @@ namespace EvleRio.Network.Helpers
         public static byte[] Decompress( byte[] gzip )
         {
             // Reads until Read returns 0; bytes after the first gzip member are ignored.
-            var gzipOut = new GZipStream( new MemoryStream( gzip ), CompressionMode.Decompress );
+            using var gzipOut = new GZipStream( new MemoryStream( gzip ), CompressionMode.Decompress );
             var bytesRead = 0;
             var bytesOut = new byte[ 4096 ];
 

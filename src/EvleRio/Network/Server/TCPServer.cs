@@ -150,6 +150,7 @@ namespace EvleRio.Network.Server
 			}
 			catch
 			{
+				(clientObj as TcpClient).Close();
 			}
 		}
 
@@ -401,7 +402,11 @@ namespace EvleRio.Network.Server
 				length = recvLength;
 				return byteHolder;
 			}
-			catch { }
+			catch
+			{
+				//the message can't be finished, so the stream has lost its framing
+				Close();
+			}
 			length = 0;
 			return null;
 		}

@@ -15,6 +15,7 @@ namespace EvleRio.Network.Server
 		private Thread serverThread;
 		private AutoResetEvent serverSignal;
 		private volatile bool serverStopped;
+		private Exception startException;
 		private int port;
 		private UDPServerSettings udpSettings;
 
@@ -73,6 +74,7 @@ namespace EvleRio.Network.Server
 		public override void StartServer()
 		{
 			serverStopped = false;
+			startException = null;
 			base.StartServer();
 			if (serverSignal != null)
 				serverSignal.Dispose();
@@ -82,6 +84,8 @@ namespace EvleRio.Network.Server
 			serverThread.Name = "UDP Main Worker";
 			serverThread.Start();
             serverSignal.WaitOne();
+			if (startException != null)
+				throw startException;
 		}
 
 		private void serverThreadStart()
@@ -150,8 +154,8 @@ namespace EvleRio.Network.Server
 										{
 											if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
 										}
-										RaiseClientConnected(conn);
 										conn.Accept();
+										RaiseClientConnected(conn);
 									}
 								}
 								catch
@@ -168,9 +172,16 @@ namespace EvleRio.Network.Server
 									string identifier = Settings.Encoding.GetString(byteReceive, 1, receivedSize - 1);
 									int firstColon = identifier.IndexOf('|');
 									int usernameSize = int.Parse(identifier.Substring(0, firstColon));
+									string username = conn.Username, password = conn.Password;
 									conn.Username = identifier.Substring(firstColon + 1, usernameSize);
 									conn.Password = identifier.Substring(firstColon + usernameSize + 2);
-									RaiseClientConnected(conn);
+									if (AllowConnection == null || AllowConnection(conn))
+										RaiseClientConnected(conn);
+									else //refused: keep the identity that was accepted
+									{
+										conn.Username = username;
+										conn.Password = password;
+									}
 								}
 								catch { }
 							}
@@ -199,6 +210,11 @@ namespace EvleRio.Network.Server
 				}
 			}
 			catch (ThreadInterruptedException) { }
+			catch (Exception ex) //the socket could not be set up or bound; StartServer throws it
+			{
+				startException = ex;
+				serverSignal.Set();
+			}
 		}
 
 		/// <summary>
