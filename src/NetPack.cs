@@ -1,4 +1,4 @@
-using System; using s=System;namespace EvleRio.Network.Helpers{ 
+using System;namespace EvleRio.Network.Helpers{ 
  					/// <summary>
  					/// Two wire formats: Pack3 writes a count byte and a type tag before each
  					/// value, and Pack2 writes a 4-byte count and then each value as
@@ -51,7 +51,7 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  							// Enums are replaced by their underlying integer by writing into
  							// toPack itself, so an array passed by the caller is changed.
  							if(toPack[i] is Enum){ 
- 								toPack[i]=s::Convert.ChangeType(toPack[i],Enum.GetUnderlyingType(toPack[i].GetType())); 
+ 								toPack[i]=System.Convert.ChangeType(toPack[i],Enum.GetUnderlyingType(toPack[i].GetType())); 
  							} 
  							byte type; byte[] serialized; 
  							if(toPack[i]==null){ 
@@ -73,17 +73,17 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  								}else if(toPack[i] is decimal){type=0x0C;serialized=LittleEndianBitConverter.GetBytes((decimal)toPack[i]); 
  								}else if(toPack[i] is char){type=0x0F;serialized=LittleEndianBitConverter.GetBytes((char)toPack[i]); 
  								}else if(toPack[i] is long || toPack[i] is int || toPack[i] is short || toPack[i] is sbyte){ 
- 									long n=s::Convert.ToInt64(toPack[i]); ulong nn=(ulong)MaxValues.Length; type=(byte)(15+nn); 
+ 									long n=System.Convert.ToInt64(toPack[i]); ulong nn=(ulong)MaxValues.Length; type=(byte)(15+nn); 
  									byte[] b=LittleEndianBitConverter.GetBytes(n); 
  									serialized=new byte[nn]; 
  									b.CopyTo(serialized,0);								 
  								}else if(toPack[i] is ulong || toPack[i] is uint || toPack[i] is ushort || toPack[i] is byte){ 
- 									ulong n0=s::Convert.ToUInt64(toPack[i]);int bi=0; 
+ 									ulong n0=System.Convert.ToUInt64(toPack[i]);int bi=0; 
  									for(; bi<MaxValues.Length; bi++){if(n0<=MaxValues[bi]){break;}} 
  									type=(byte)(24+bi); 
  									byte[] b=LittleEndianBitConverter.GetBytes(n0); 
  									serialized=new byte[bi+1]; 
- 									s::Array.Copy(b,serialized,bi+1); 
+ 									System.Array.Copy(b,serialized,bi+1); 
  								}else{ 
  									//Serialize to string								 
  									string ser; 
@@ -92,7 +92,7 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  									}else{ 
  										ser=Serialization.JSON.Serialize(toPack[i],false); 
  									} 
- 									serialized=s::Text.Encoding.UTF8.GetBytes(ser); 
+ 									serialized=System.Text.Encoding.UTF8.GetBytes(ser); 
  									type=0x04; 
  									 									// A string is a 4-byte little-endian length followed
  									 									// by its UTF-8 bytes, e.g. "hi" becomes 02 00 00 00
@@ -141,7 +141,7 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  								Require(offset,4,end); 
  								int len=LittleEndianBitConverter.ToInt32(packed,offset);offset+=4; 
  								Require(offset,len,end); 
- 								unpacked[i]=s::Text.Encoding.UTF8.GetString(packed,offset,len);offset+=len; 
+ 								unpacked[i]=System.Text.Encoding.UTF8.GetString(packed,offset,len);offset+=len; 
  							}else if(type==0x08){unpacked[i]=false; 
  							}else if(type==0x09){unpacked[i]=true; 
  							}else if(type==0x0A){Require(offset,4,end);unpacked[i]=LittleEndianBitConverter.ToSingle(packed,offset);offset+=4; 
@@ -190,7 +190,7 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  							}else if(toPack[i] is float || toPack[i] is double || toPack[i] is decimal){ 
  								// The invariant culture keeps the decimal separator as '.'
  								// whatever the machine locale.
- 								val=(toPack[i] as IConvertible).ToString(s::Globalization.NumberFormatInfo.InvariantInfo); 
+ 								val=(toPack[i] as IConvertible).ToString(System.Globalization.NumberFormatInfo.InvariantInfo); 
  							}else if(toPack[i] is string || toPack[i] is long || toPack[i] is short || toPack[i] is byte || toPack[i] is long || toPack[i] is bool){ 
  								val=toPack[i].ToString(); 
  							}else if(toPack[i] is INetworkPackable){ 
@@ -199,9 +199,9 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  								val=Serialization.JSON.Serialize(toPack[i],false); 
  							} 
 
- 							 							byte[] valData=s::Text.Encoding.UTF8.GetBytes(val); 
+ 							 							byte[] valData=System.Text.Encoding.UTF8.GetBytes(val); 
  							byte[] valLength=LittleEndianBitConverter.GetBytes(valData.Length); 
- 							s::Array.Resize<byte>(ref packed,packed.Length+valLength.Length+valData.Length); 
+ 							System.Array.Resize<byte>(ref packed,packed.Length+valLength.Length+valData.Length); 
  							valLength.CopyTo(packed,write); 
  							write+=4; 
  							valData.CopyTo(packed,write); 
@@ -225,7 +225,7 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  							Require(read,valLength,end); 
  							if(valLength==0){data[i]=string.Empty; 
  							}else{ 
- 								data[i]=s::Text.Encoding.UTF8.GetString(packed,read,valLength); 
+ 								data[i]=System.Text.Encoding.UTF8.GetString(packed,read,valLength); 
  							} 
  							read+=valLength; 
  						} 
@@ -244,7 +244,7 @@ using System; using s=System;namespace EvleRio.Network.Helpers{
  							Require(offset,valLength,end); 
  							if(valLength==0){data[k]=string.Empty; 
  							}else{ 
- 								data[k]=s::Text.Encoding.UTF8.GetString(packed,offset,valLength); 
+ 								data[k]=System.Text.Encoding.UTF8.GetString(packed,offset,valLength); 
  							} 
  							offset+=valLength; 
  						} 

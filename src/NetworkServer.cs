@@ -1,4 +1,4 @@
-using System; using System.Threading; using System.Collections.Generic; using System.Linq; using System.Threading.Tasks; using h=EvleRio; using w=EvleRio.Network; using EvleRio.Network.Helpers;namespace EvleRio.Network.Server{ 
+using System; using System.Threading; using System.Collections.Generic; using System.Linq; using System.Threading.Tasks; using EvleRio.Network.Helpers;namespace EvleRio.Network.Server{ 
  	/// <summary>
  	/// CurrentClients is keyed by client ID, and every access to it in this class is made under
  	/// ClientLock.

@@ -1,4 +1,4 @@
-using System; using h=EvleRio;namespace EvleRio.Network{ public class NetworkSettings{ 
+using System;namespace EvleRio.Network{ public class NetworkSettings{ 
  					public string UserAgent="EvleRioing Sockets"; 
  					public int? Debug_WarnUDPSize=null; 
  					public System.Text.Encoding Encoding=System.Text.Encoding.ASCII; 

@@ -1,4 +1,4 @@
-using System.Linq; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Collections.Generic; using System; using g=System.Collections.Generic; using h=EvleRio; using w=EvleRio.Network; using EvleRio.Network.Helpers;namespace EvleRio.Network.Server{ 
+using System.Linq; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Collections.Generic; using System; using EvleRio.Network.Helpers;namespace EvleRio.Network.Server{ 
  	public static class ServerExt{ 
 
  		public static void BroadcastCmdMulti<T>(this IServer<T> server,int command,bool closeAfterSend=false,params object[] toPack) 
