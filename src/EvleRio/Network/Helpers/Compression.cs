@@ -54,7 +54,6 @@ namespace EvleRio.Network.Helpers
         {
             // Reads until Read returns 0; bytes after the first gzip member are ignored.
             using var gzipOut = new GZipStream( new MemoryStream( gzip ), CompressionMode.Decompress );
-            var bytesRead = 0;
             var bytesOut = new byte[ 4096 ];
 
             // Decompress
