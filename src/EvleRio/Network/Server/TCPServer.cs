@@ -129,15 +129,9 @@ namespace EvleRio.Network.Server
 				c.maxMessageSize = null;
 				if (AllowConnection == null || AllowConnection(c))
 				{
-					bool lockTaken = false;
-					try
+					lock (ClientLock)
 					{
-						System.Threading.Monitor.Enter(ClientLock, ref lockTaken);
 						CurrentClients.Add(GetNextClientID(), c);
-					}
-					finally
-					{
-						if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
 					}
 					RaiseClientConnected(c);
 					c.startTcpThreads();
@@ -176,17 +170,11 @@ namespace EvleRio.Network.Server
 				serverSignal.Dispose();
 				serverSignal = null;
 			}
-			bool lockTaken = false;
-			try
+			lock (ClientLock)
 			{
-				System.Threading.Monitor.Enter(ClientLock, ref lockTaken);
 				foreach (TCPServerConnection client in CurrentClients.Values)
 					client.Dispose();
 				CurrentClients.Clear();
-			}
-			finally
-			{
-				if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
 			}
 		}
 	}
@@ -419,17 +407,11 @@ namespace EvleRio.Network.Server
 				{
 					bool hasData = false;
 					struct_sendData data = default(struct_sendData);
-					bool lockTaken = false;
-					try
+					lock (sendDataQueue)
 					{
-						System.Threading.Monitor.Enter(sendDataQueue, ref lockTaken);
 						hasData = sendDataQueue.Count > 0;
 						if (hasData)
 							data = sendDataQueue.Dequeue();
-					}
-					finally
-					{
-						if (lockTaken) System.Threading.Monitor.Exit(sendDataQueue);
 					}
 
 					if (hasData)
@@ -472,15 +454,9 @@ namespace EvleRio.Network.Server
 			if (stopping) //no need to send data to a closed connection
 				return;
 			struct_sendData workHolder = new struct_sendData { DataToSend = _data, CloseAfterSend = _closeAfterSend };
-			bool lockTaken = false;
-			try
+			lock (sendDataQueue)
 			{
-				System.Threading.Monitor.Enter(sendDataQueue, ref lockTaken);
 				sendDataQueue.Enqueue(workHolder);
-			}
-			finally
-			{
-				if (lockTaken) System.Threading.Monitor.Exit(sendDataQueue);
 			}
 		}
 
@@ -494,20 +470,14 @@ namespace EvleRio.Network.Server
 			if (stopping) //no need to send data to a closed connection
 				return;
 			struct_sendData workHolder = new struct_sendData { DataToSend = _data, CloseAfterSend = _closeAfterSend };
-			bool lockTaken = false;
-			try
+			lock (sendDataQueue)
 			{
-				System.Threading.Monitor.Enter(sendDataQueue, ref lockTaken);
 				int entries = sendDataQueue.Count;
 				sendDataQueue.Enqueue(workHolder);
 				for (; entries > 0; entries--)
 				{ //simulate stack use
 					sendDataQueue.Enqueue(sendDataQueue.Dequeue());
 				}
-			}
-			finally
-			{
-				if (lockTaken) System.Threading.Monitor.Exit(sendDataQueue);
 			}
 		}
 

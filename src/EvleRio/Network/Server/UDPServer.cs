@@ -144,15 +144,9 @@ namespace EvleRio.Network.Server
 
 									if (AllowConnection == null || AllowConnection(conn))
 									{
-										bool lockTaken = false;
-										try
+										lock (ClientLock)
 										{
-											System.Threading.Monitor.Enter(ClientLock, ref lockTaken);
 											CurrentClients.Add(GetNextClientID(), conn);
-										}
-										finally
-										{
-											if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
 										}
 										conn.Accept();
 										RaiseClientConnected(conn);
@@ -224,20 +218,14 @@ namespace EvleRio.Network.Server
 		/// <returns>The matching connection, or null</returns>
 		public UDPServerConnection GetConnectionFromEndPoint(IPEndPoint endPoint)
 		{
-			bool lockTaken = false;
-			try
+			lock (ClientLock)
 			{
-				System.Threading.Monitor.Enter(ClientLock, ref lockTaken);
 				foreach (UDPServerConnection conn in CurrentClients.Values)
 				{
 					if (conn.IsActive() && conn.RemoteEndPoint.Equals(endPoint))
 						return conn;
 				}
 				return null;
-			}
-			finally
-			{
-				if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
 			}
 		}
 
@@ -248,10 +236,8 @@ namespace EvleRio.Network.Server
 		/// <param name="messageBytes">message to send</param>
 		public void BroadcastExclude(IServerConnection exclude, byte[] messageBytes, bool closeAfterSend = false)
 		{
-			bool lockTaken = false;
-			try
+			lock (ClientLock)
 			{
-				System.Threading.Monitor.Enter(ClientLock, ref lockTaken);
 				if (Settings.Server_UseParallelQueueing)
 					ForEachClientParallel((KeyValuePair<long, UDPServerConnection> clientPair) =>
 					{
@@ -265,10 +251,6 @@ namespace EvleRio.Network.Server
 							SendToClient(a, messageBytes, closeAfterSend);
 					}
 			}
-			finally
-			{
-				if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
-			}
 		}
 
 		/// <summary>
@@ -278,10 +260,8 @@ namespace EvleRio.Network.Server
 		/// <param name="message">The message to broadcast</param>
 		public void BroadcastExclude(IServerConnection exclude, string message, bool closeAfterSend = false)
 		{
-			bool lockTaken = false;
-			try
+			lock (ClientLock)
 			{
-				System.Threading.Monitor.Enter(ClientLock, ref lockTaken);
 				if (Settings.Server_UseParallelQueueing)
 					ForEachClientParallel((KeyValuePair<long, UDPServerConnection> clientPair) =>
 					{
@@ -294,10 +274,6 @@ namespace EvleRio.Network.Server
 						if (CurrentClients[a] != exclude)
 							SendToClient(a, message, closeAfterSend);
 					}
-			}
-			finally
-			{
-				if (lockTaken) System.Threading.Monitor.Exit(ClientLock);
 			}
 		}
 
