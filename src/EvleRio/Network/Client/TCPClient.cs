@@ -20,41 +20,7 @@ namespace EvleRio.Network.Client
         private System.Net.Sockets.TcpClient client;
         private NetworkStream stream;
 
-        private ClientMessageReceived m_clientMessageReceived;
-
-        public event ClientMessageReceived MessageReceived
-        {
-            add
-            {
-                var messageReceived = m_clientMessageReceived;
-                ClientMessageReceived comparand;
-
-                do
-                {
-                    comparand = messageReceived;
-                    var value2 = (ClientMessageReceived) Delegate.Combine(comparand, value);
-                    messageReceived = Interlocked.CompareExchange(
-                        ref m_clientMessageReceived,
-                        value2, comparand);
-                } while (messageReceived != comparand);
-            }
-            remove
-            {
-                var messageReceived = m_clientMessageReceived;
-                ClientMessageReceived comparand;
-
-                do
-                {
-                    comparand = messageReceived;
-                    var value2 = (ClientMessageReceived) Delegate.Remove(
-                        comparand,
-                        value);
-                    messageReceived = Interlocked.CompareExchange(
-                        ref m_clientMessageReceived,
-                        value2, comparand);
-                } while (messageReceived != comparand);
-            }
-        }
+        public event ClientMessageReceived MessageReceived;
 
         public TCPClient(
             string _remoteHost,
@@ -288,8 +254,8 @@ namespace EvleRio.Network.Client
                         var buffer = InternalReceive(
                             out len);
 
-                        if (buffer != null && m_clientMessageReceived != null)
-                            m_clientMessageReceived(
+                        if (buffer != null && MessageReceived != null)
+                            MessageReceived(
                                 buffer,
                                 0,
                                 len);

@@ -17,41 +17,7 @@ namespace EvleRio.Network.Client
         private Thread processThread;
         private IPEndPoint remoteEndPoint;
 
-        private ClientMessageReceived m_clientMessageReceived;
-
-        public event ClientMessageReceived MessageReceived
-        {
-            add
-            {
-                var messageReceived = m_clientMessageReceived;
-                ClientMessageReceived comparand;
-
-                do
-                {
-                    comparand = messageReceived;
-                    var value2 = (ClientMessageReceived) Delegate.Combine(comparand, value);
-                    messageReceived = Interlocked.CompareExchange(
-                        ref m_clientMessageReceived,
-                        value2, comparand);
-                } while (messageReceived != comparand);
-            }
-            remove
-            {
-                var messageReceived = m_clientMessageReceived;
-                ClientMessageReceived comparand;
-
-                do
-                {
-                    comparand = messageReceived;
-                    var value2 = (ClientMessageReceived) Delegate.Remove(
-                        comparand,
-                        value);
-                    messageReceived = Interlocked.CompareExchange(
-                        ref m_clientMessageReceived,
-                        value2, comparand);
-                } while (messageReceived != comparand);
-            }
-        }
+        public event ClientMessageReceived MessageReceived;
 
         public UDPClient(
             string _remoteHost,
@@ -198,16 +164,16 @@ namespace EvleRio.Network.Client
                                     if (messageType == MessageType.Default_UnReliable_Compressed)
                                     {
                                         var decompressed = Compression.Decompress(readBuffer, 1, res - 1);
-                                        if (m_clientMessageReceived != null)
-                                            m_clientMessageReceived.Invoke(
+                                        if (MessageReceived != null)
+                                            MessageReceived.Invoke(
                                                 decompressed,
                                                 0,
                                                 decompressed.Length);
                                     }
                                     else
                                     {
-                                        if (m_clientMessageReceived != null)
-                                            m_clientMessageReceived.Invoke(
+                                        if (MessageReceived != null)
+                                            MessageReceived.Invoke(
                                                 readBuffer,
                                                 1,
                                                 res - 1);
