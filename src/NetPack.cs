@@ -133,7 +133,7 @@ using System;namespace EvleRio.Network.Helpers{
  						// ArgumentOutOfRangeException instead of reading past count.
  						int end=EndOf(packed,offset,count);Require(offset,1,end); 
  						byte num=packed[offset];offset+=1; 
- 						object[] unpacked=new object[(int)num];for(int i=0; i<num; i++){ 
+ 						object[] unpacked=new object[num];for(int i=0; i<num; i++){ 
  							Require(offset,1,end); 
  							byte type=packed[offset];offset+=1; 
  							// Tags 1 to 4 are all read as length-prefixed UTF-8 strings.

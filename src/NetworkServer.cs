@@ -78,8 +78,8 @@ using System; using System.Threading; using System.Collections.Generic; using Sy
  				 				// ForEachClientParallel takes ClientLock again on this thread,
  				 				// which works because Monitor locks are reentrant.
  				 				if(Settings.Server_UseParallelQueueing){ 
- 					ForEachClientParallel((c)=>{bool active=c.Value.IsActive(); 
- 						if(active){ 
+ 					ForEachClientParallel((c)=>{ 
+ 						if(c.Value.IsActive()){ 
  							c.Value.SendText(message,closeAfterSend); 
  						} 
  					}); 
@@ -99,8 +99,8 @@ using System; using System.Threading; using System.Collections.Generic; using Sy
  			 			// Here the parallel branch gets the lock inside ForEachClientParallel, and
  			 			// only the sequential branch locks in this method.
  			 			if(Settings.Server_UseParallelQueueing){ 
- 				ForEachClientParallel((c)=>{bool active=c.Value.IsActive(); 
- 					if(active){ 
+ 				ForEachClientParallel((c)=>{ 
+ 					if(c.Value.IsActive()){ 
  						c.Value.SendData(messageBytes,closeAfterSend); 
  					} 
  				}); 

@@ -9,8 +9,8 @@ using System.Linq; using System.Text; using System.Threading; using System.Threa
  			// Data is packed once and the same array is sent to every client.
  			byte[] data=NetPack.Pack2(args); 
  			if(server.Settings.Server_UseParallelQueueing){ 
- 				server.ForEachClientParallel((c)=>{bool active=c.Value.IsActive(); 
- 					if(active){ 
+ 				server.ForEachClientParallel((c)=>{ 
+ 					if(c.Value.IsActive()){ 
  						c.Value.SendData(data,closeAfterSend); 
  					} 
  				}); 
@@ -25,7 +25,7 @@ using System.Linq; using System.Text; using System.Threading; using System.Threa
  			where T:IServerConnection{ 
  				// Because IDs start at 1, 0 stands for "no match" and is turned into -1. Only TCP
  				// connections are checked for Connected.
- 				long val=server.ForEachClientFunc((c)=>{if(typeof(T)!=typeof(TCPServerConnection) || (((c.Value as TCPServerConnection)) as TCPServerConnection).Connected){if(c.Value.Username.Equals(user,comparison)){return c.Key;}} return 0; }); 
+ 				long val=server.ForEachClientFunc((c)=>{if(typeof(T)!=typeof(TCPServerConnection) || (c.Value as TCPServerConnection).Connected){if(c.Value.Username.Equals(user,comparison)){return c.Key;}} return 0; }); 
  				if(val==0){return -1;} 
  				return val; 
  			} 
@@ -33,8 +33,7 @@ using System.Linq; using System.Text; using System.Threading; using System.Threa
  				where T:IServerConnection{ 
  					// Disconnected TCP connections are skipped, and default(T) is returned when no
  					// username matches.
- 					T val=server.ForEachClientFunc((a)=>{ if(typeof(T)==typeof(TCPServerConnection) && !((a.Value as TCPServerConnection) as TCPServerConnection).Connected){return default(T);} if(a.Value.Username.Equals(user,comparison)){return a.Value;} return default(T);}); 
- 					return val; 
+ 					return server.ForEachClientFunc((a)=>{ if(typeof(T)==typeof(TCPServerConnection) && !(a.Value as TCPServerConnection).Connected){return default(T);} if(a.Value.Username.Equals(user,comparison)){return a.Value;} return default(T);}); 
  				} 
  } 
 } 
