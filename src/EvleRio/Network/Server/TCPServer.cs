@@ -333,8 +333,8 @@ namespace EvleRio.Network.Server
 			{
 
 				int size;
-				byte[] usernameBytes = recvBytes(out size);
-				return Settings.Encoding.GetString(usernameBytes, 0, size);
+				byte[] bytes = recvBytes(out size);
+				return Settings.Encoding.GetString(bytes, 0, size);
 			}
 			catch
 			{

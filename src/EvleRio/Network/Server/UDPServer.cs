@@ -137,10 +137,10 @@ namespace EvleRio.Network.Server
 									//A Connection must contain a username/password identifier
 									string identifier = Settings.Encoding.GetString(byteReceive, 1, receivedSize - 1);
 									conn = new UDPServerConnection(clientListener, (IPEndPoint)endPoint, UDPSettings);
-									int firstColon = identifier.IndexOf('|');
-									int usernameSize = int.Parse(identifier.Substring(0, firstColon));
-									conn.Username = identifier.Substring(firstColon + 1, usernameSize);
-									conn.Password = identifier.Substring(firstColon + usernameSize + 2);
+									int separator = identifier.IndexOf('|');
+									int usernameSize = int.Parse(identifier.Substring(0, separator));
+									conn.Username = identifier.Substring(separator + 1, usernameSize);
+									conn.Password = identifier.Substring(separator + usernameSize + 2);
 
 									if (AllowConnection == null || AllowConnection(conn))
 									{
@@ -164,11 +164,11 @@ namespace EvleRio.Network.Server
 								try
 								{
 									string identifier = Settings.Encoding.GetString(byteReceive, 1, receivedSize - 1);
-									int firstColon = identifier.IndexOf('|');
-									int usernameSize = int.Parse(identifier.Substring(0, firstColon));
+									int separator = identifier.IndexOf('|');
+									int usernameSize = int.Parse(identifier.Substring(0, separator));
 									string username = conn.Username, password = conn.Password;
-									conn.Username = identifier.Substring(firstColon + 1, usernameSize);
-									conn.Password = identifier.Substring(firstColon + usernameSize + 2);
+									conn.Username = identifier.Substring(separator + 1, usernameSize);
+									conn.Password = identifier.Substring(separator + usernameSize + 2);
 									if (AllowConnection == null || AllowConnection(conn))
 										RaiseClientConnected(conn);
 									else //refused: keep the identity that was accepted
